@@ -26,9 +26,6 @@ namespace XlDeviceAccess.Contracts
         public Guid GatewayId { get; set; }
     }
 
-    /// <summary>
-    /// A device with the hardware it hangs on.
-    /// </summary>
     public class DeviceInfo : DeviceBrief
     {
         public int HwType { get; set; }

@@ -22,9 +22,6 @@ namespace XlDeviceAccess.Vtp
         int Port { get; }
     }
 
-    /// <summary>
-    /// One call to a gateway, sent as one JSON line.
-    /// </summary>
     public class VtpRequest
     {
         public string Method { get; set; }
@@ -33,7 +30,7 @@ namespace XlDeviceAccess.Vtp
     }
 
     /// <summary>
-    /// A remote gateway over TCP: each backend call writes one request line and reads one answer line.
+    /// A remote gateway over TCP: each call writes one request line and reads one answer line.
     /// </summary>
     public class XlDeviceGateway : IDeviceBackend
     {
