@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Linq;
 using System.Threading;
@@ -15,7 +16,7 @@ namespace DeviceAccess
     {
         private readonly ILocalDeviceBackend _localBackend;
         private readonly IVtpDeviceDiscovery _vtpDeviceDiscovery;
-        private readonly List<XlDeviceGateway> _gateways = new List<XlDeviceGateway>();
+        private readonly ConcurrentQueue<XlDeviceGateway> _gateways = new ConcurrentQueue<XlDeviceGateway>();
         private readonly List<DeviceBrief> _knownDevices = new List<DeviceBrief>();
 
         
@@ -49,13 +50,13 @@ namespace DeviceAccess
                 GatewayId = device?.Id ?? Guid.NewGuid()
             };
 
-            var cts = new CancellationTokenSource();
+            using var cts = new CancellationTokenSource();
             cts.CancelAfter(5000);
             // Blocks until the connection finishes or the 5 second token cancels; if ConnectAsync
             // fails, WaitAll throws and the gateway is never added.
             Task.WaitAll(gateway.ConnectAsync(info, cts.Token));
 
-            _gateways.Add(gateway);
+            _gateways.Enqueue(gateway);
         }
 
         public IEnumerable<DeviceBrief> DiscoverDevices()

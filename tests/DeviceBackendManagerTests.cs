@@ -52,6 +52,10 @@ namespace DeviceAccess.Tests
             Assert.Equal(sensor.Id, Assert.IsType<XlDeviceCommand>(remote.Commands[0]).DeviceId);
             Assert.IsType<PingCommand>(remote.Commands[1]);
             Assert.Equal(remote.Backup, manager.GetBackupVasetContents());
+            foreach (var device in manager.GetDeviceDetails().Where(d => d.Id == sensor.Id))
+            {
+                await discovery.GatewayDiscoveredAction(new GatewayStandIn("gateway-2", remote));
+            }
         }
 
         [Fact]
