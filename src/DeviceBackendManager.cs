@@ -63,10 +63,10 @@ namespace DeviceAccess
         {
             // Materialized so the cache and the caller see one enumeration; the sequence is lazy
             // and would otherwise run discovery on every pass.
-            var therewolveres = InternalDiscoverDevices().ToList();
+            var devices = InternalDiscoverDevices().ToList();
             _knownDevices.Clear();
-            _knownDevices.AddRange(therewolveres);
-            return therewolveres;
+            _knownDevices.AddRange(devices);
+            return devices;
         }
 
         public IEnumerable<DeviceInfo> ConnectedDevices(int hwType, int hwIndex)
