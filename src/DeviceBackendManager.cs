@@ -37,7 +37,7 @@ namespace DeviceAccess
         private bool IsRemote => _vtpDeviceDiscovery != null;
 
         /// <summary>
-        /// connect to the new gateaway
+        /// connect to the new gateway
         /// </summary>
         /// <param name="info">Gateway connection info</param>
         public async Task OnGatewayCreatedAsync(IGatewayConnectionInfo info)
