@@ -110,14 +110,12 @@ namespace DeviceAccess
 
         public byte[] GetGpbModel(Guid deviceUid)
         {
-            var res = GetBackend(deviceUid);
-            return res.GetGpbModel(deviceUid);
+            return GetBackend(deviceUid).GetGpbModel(deviceUid);
         }
 
         public void WriteGpbModel(Guid deviceUid, byte[] data)
         {
-            var backend = GetBackend(deviceUid);
-            backend.WriteGpbModel(deviceUid, data);
+            GetBackend(deviceUid).WriteGpbModel(deviceUid, data);
         }
 
         public void ExecuteCommand(IXlCommand command)
